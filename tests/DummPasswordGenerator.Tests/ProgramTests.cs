@@ -173,9 +173,9 @@ namespace DummPasswordGenerator.Tests
                 AnswerSettings(terminal, 1, "10", "3");
                 terminal.WaitFor("Copy new password to clipboard?");
                 Assert.Equal(3, terminal.Count(@"^[ \t]*[0-9]{10}[ \t]*$"));
-                terminal.Keys("n");
+                terminal.Keys("Enter", "n");
                 terminal.WaitFor("Your choice would be [1/2/3]:");
-                terminal.Keys("5", "1");
+                terminal.Keys("5", "Enter", "1");
                 terminal.WaitFor("Copy new password to clipboard?", 2);
                 Assert.Equal(6, terminal.Count(@"^[ \t]*[0-9]{10}[ \t]*$"));
                 terminal.Keys("n");

@@ -99,21 +99,22 @@ namespace DummPasswordGenerator
             }
         }
 
-        private static void ClearLastCharacter()
+        private static void ClearLastCharacter(int left)
         {
-            Console.SetCursorPosition(Console.CursorLeft - 1, Console.CursorTop);
+            Console.SetCursorPosition(left, Console.CursorTop);
             Console.Write(" ");
-            Console.SetCursorPosition(Console.CursorLeft - 1, Console.CursorTop);
+            Console.SetCursorPosition(left, Console.CursorTop);
         }
 
         private static bool YesNoQuestion(string question)
         {
             Console.Write(question + " [y/n]: ");
+            int left = Console.CursorLeft;
             char answer = ' ';
             while (!(answer == 'y' || answer == 'n'))
             {
                 answer = Console.ReadKey().KeyChar.ToString().ToLower()[0];
-                ClearLastCharacter();
+                ClearLastCharacter(left);
             }
             Console.WriteLine(answer);
             return (answer == 'y');
@@ -128,12 +129,13 @@ namespace DummPasswordGenerator
             Console.WriteLine("If You want to re-set password generator parameters,\t\tpress 2");
             Console.WriteLine("If You want to terminate the application, feel free to\t\tpress 3");
             Console.Write("Your choice would be [1/2/3]: ");
+            int left = Console.CursorLeft;
             char answer = ' ';
 
             while (!(answer == '1' || answer == '2' || answer == '3'))
             {
                 answer = Console.ReadKey().KeyChar.ToString().ToLower()[0];
-                ClearLastCharacter();
+                ClearLastCharacter(left);
             }
             Console.WriteLine(answer);
             masterQuestionAnswer = int.Parse(answer.ToString());
@@ -245,7 +247,7 @@ namespace DummPasswordGenerator
                 allChars.Add(temp);
             }
 
-            StringBuilder sb = new StringBuilder((length + 2) * iterations);
+            StringBuilder sb = new StringBuilder(Math.Max(0, (length + 2) * iterations));
             for (int j = 0; j < iterations; j++)
             {
                 for (int i = 0; i < length; i++)
@@ -255,6 +257,7 @@ namespace DummPasswordGenerator
                 sb.AppendLine();
             }
 
+            random.Dispose();
             newPassword = sb.ToString();
         }
 
